@@ -7,6 +7,7 @@
  * time, because the properties are init-only. Headline and Details turn the finished plan into
  * text.
  */
+using System.IO;
 using System.Text;
 
 namespace RecompCook;

@@ -139,7 +139,7 @@ public static class Cli
             var stored = SettingsFile.Load(paths, recipe.Id);
             foreach (var kv in sets) stored[kv.Key] = kv.Value;   // a variant sets them, on the command line as in the window
             matches = await InputMatcher.MatchAsync(recipe, input, namedInputs,
-                SettingsFile.Effective(recipe, stored, new()), new LineProgress(), CancellationToken.None);
+                SettingsFile.Effective(recipe, stored, new Dictionary<string, string>()), new LineProgress(), CancellationToken.None);
             // Skipped matches aren't printed, but any match that isn't Ok, skipped or not, makes
             // the run exit with code 4.
             foreach (var m in matches.Where(m => !m.Skipped))

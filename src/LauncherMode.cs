@@ -109,8 +109,8 @@ public static class LauncherMode
                 // This is a copy, so setting the switch to true for the trial does not reach the
                 // caller's choices before the file is accepted.
                 var asked = new Dictionary<string, string>(chosen) { [sw.Key] = "true" };
-                var check = await InputMatcher.MatchAsync(r, input, new() { [spec.Id] = file },
-                    SettingsFile.Effective(r, asked, new()), new Texts(), default);
+                var check = await InputMatcher.MatchAsync(r, input, new Dictionary<string, string> { [spec.Id] = file },
+                    SettingsFile.Effective(r, asked, new Dictionary<string, string>()), new Texts(), default);
                 var match = check.First(m => m.Spec == spec);
                 if (match.Ok && !match.Skipped && match.FullPath is not null)
                 {
@@ -252,7 +252,7 @@ public static class LauncherMode
             var picked = await AskExtraFilesAsync(r, store, input, chosen, sets, answered);
             foreach (var (k, v) in answered) chosen[k] = v;
             matches = await InputMatcher.MatchAsync(r, input, picked,
-                SettingsFile.Effective(r, chosen, new()), new Texts(), default);
+                SettingsFile.Effective(r, chosen, new Dictionary<string, string>()), new Texts(), default);
             if (matches.FirstOrDefault(m => !m.Ok) is { } bad)
                 return WrongInput(r, bad.Message, bad.Spec.Id);
         }

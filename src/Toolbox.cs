@@ -6,7 +6,9 @@
  * an archive to a file while computing its SHA-256, returned as lowercase hex like the pinned
  * Sha256 values.
  */
+using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using System.Net.Http;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
@@ -130,6 +132,47 @@ public static class Toolbox {
     /// counts as absent.
     /// </summary>
     public static bool Has(Tool t) => File.Exists(Ready(t));
+
+    /// <summary>Download, check and unpack each tool this recipe needs that isn't ready yet.</summary>
+    public static async Task InstallAsync(Recipe r, Action<double, string> setup, Action<string> log, CancellationToken ct) {
+        var missing = For(r).Where(t => !Has(t)).ToList();
+        if (missing.Count == 0) return;
+        Directory.CreateDirectory(ToolsDir);
+        // DownloadAsync's minute without a byte is the only time limit
+        using var http = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
+        http.DefaultRequestHeaders.UserAgent.ParseAdd("RecompCook/" + AppInfo.Version);
+        double total = missing.Sum(t => t.Bytes), before = 0;
+        foreach (var t in missing) {
+            string dir = Unpacked(t), file = dir + Path.GetExtension(t.Url);    // ".zip" or ".exe"
+            log($"--> Downloading {t.Name} {t.Version} from {t.From}");
+            setup(before / total, $"Downloading {t.Name}…");
+            try {
+                Files.Delete(dir);
+                string sha = await DownloadAsync(http, t, file, done => setup((before + done) / total, $"Downloading {t.Name}…"), ct);
+                if (sha != t.Sha256)
+                    throw new InvalidDataException($"The download of {t.Name} doesn't match its checksum. Try again.");
+                log($"--> Unpacking {t.Name}");
+                if (file.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+                    await Task.Run(() => ZipFile.ExtractToDirectory(file, dir), ct);
+                else {
+                    // a self-extracting archive, told where to unpack and not to ask
+                    var psi = new ProcessStartInfo(file) { WorkingDirectory = ToolsDir };
+                    psi.ArgumentList.Add("-o" + dir);
+                    psi.ArgumentList.Add("-y");
+                    int rc = await ProcessRunner.RunAsync(psi, log, ct);
+                    if (rc != 0) throw new InvalidDataException($"{t.Name} couldn't be unpacked (exit code {rc}).");
+                }
+                File.WriteAllText(Ready(t), t.Version);
+            } catch {
+                try { Files.Delete(dir); } catch { }   // nothing half-installed stays
+                throw;
+            } finally {
+                try { File.Delete(file); } catch { }
+            }
+            before += t.Bytes;
+        }
+        setup(1, "The build tools are ready.");
+    }
 
     /// <summary>Download one tool into a file, hashing it on the way; returns its SHA-256 as lowercase hex.</summary>
     static async Task<string> DownloadAsync(HttpClient http, Tool t, string file,

@@ -46,7 +46,7 @@ public static class Updater {
 
         // Null if this recipe can't update itself, hasn't set up Updates,
         // or nothing newer is offered.
-        public static async Task<UpdateInfo?> CheckAsync(Recipe r, CancellationToken ct) {
+        public static async Task<UpdateInfo?> CheckAsync(Recipe r, CancellationToken ct = default) {
                 if (r.IsLinked || !IsRepo(r.Updates)) return null;
 
                 using var req = new HttpRequestMessage(HttpMethod.Get, $"{Api}/repos/{r.Updates}/releases/latest");
@@ -123,7 +123,7 @@ public static class Updater {
         }
 
         // Fetch and unpack into a temp folder. Returns the folder.
-        public static async Task<string> DownloadAsync(UpdateInfo u, IProgress<double> progress, CancellationToken ct) {
+        public static async Task<string> DownloadAsync(UpdateInfo u, IProgress<double> progress, CancellationToken ct = default) {
                 var dir = Path.Combine(Path.GetTempPath(), "recompcook-update-" + Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(dir);
                 var zip = Path.Combine(dir, "package.zip");
@@ -196,7 +196,7 @@ public static class Updater {
 
         // Tidy up after a successful swap: the temp folder now holds the other
         // build, and the removed build left a .old beside the executable.
-        public static void CleanUp(string? dir) {
+        public static void CleanUp(string? dir = null) {
                 _ = Task.Run(async () => {
                         var old = Environment.ProcessPath + ".old";
                         for (int i = 0; i < 30 && File.Exists(old); i++) {
