@@ -173,6 +173,8 @@ public static class Cli
         }
         if (bad) return 2;
 
+        // --check without an output folder has no plan to make: the checks above are the result.
+        if (output == null) { Console.WriteLine("Check passed."); return 0; }
         output = Path.GetFullPath(output!);
         var plan = BuildPlan.Make(store, recipe, settings, matches, paths, output);
         Console.WriteLine("Plan:");

@@ -10,12 +10,18 @@ static class TestRecipe
 {
     public static string Temp() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "recomp-test-" + Guid.NewGuid().ToString("N"))).FullName;
 
-    public static string Folder(string version = "1.0.0", string buildSh = "recomp_done\n")
+    /// <summary>A game file input, recognized as "US 1.0" (which sets GFX=high) when it holds "game".</summary>
+    public const string Rom = """
+        [ { "id": "rom", "label": "Game file", "pick": "file", "match": [ "*.z64" ],
+            "variants": [ { "label": "US 1.0", "sha1": "cda051c901386f0e24914b0eeb92ef4e380c159d", "set": { "GFX": "high" } } ] } ]
+        """;
+
+    public static string Folder(string version = "1.0.0", string buildSh = "recomp_done\n", string inputs = "[]")
     {
         string dir = Temp();
         File.WriteAllText(Path.Combine(dir, "build.sh"), buildSh);
         File.WriteAllText(Path.Combine(dir, "recipe.json"), $$"""
-            { "id": "demo", "name": "Demo", "version": "{{version}}", "direct": ["cmake"], "updates": "cook/demo",
+            { "id": "demo", "name": "Demo", "version": "{{version}}", "direct": ["cmake"], "updates": "cook/demo", "inputs": {{inputs}},
               "settings": [ { "key": "GFX", "label": "Graphics", "default": "low", "options": [ { "value": "low" }, { "value": "high" } ] } ],
               "steps": [ { "id": "compile", "label": "Compile", "inBuildFiles": true, "dependsOn": [ "build.sh" ] },
                          { "id": "pack", "label": "Pack", "dependsOn": [ "setting GFX" ] } ] }
@@ -28,6 +34,24 @@ static class TestRecipe
     {
         ZipFile.CreateFromDirectory(folder, file);
         return file;
+    }
+
+    /// <summary>A game file for <see cref="Rom"/>, alone in a temp folder.</summary>
+    public static string GameFile(string text)
+    {
+        string file = Path.Combine(Temp(), "game.z64");
+        File.WriteAllText(file, text);
+        return file;
+    }
+
+    /// <summary>The release server stand-in serving a folder on a free port of this machine; returns it and its address.</summary>
+    public static (System.Net.HttpListener Server, string Url) Serve(string folder)
+    {
+        var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        free.Start();
+        int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+        free.Stop();
+        return (ReleaseServer.Server.Start(folder, port), $"http://127.0.0.1:{port}");
     }
 
     /// <summary>AppPaths.Init on an empty data folder; the tools folder (Windows-only) goes to a temp folder.</summary>

@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 
 namespace RecompCook.Tests;
 
@@ -14,12 +13,9 @@ public class UpdaterTests
         TestRecipe.Package(TestRecipe.Folder("1.1.0"), Path.Combine(package, "demo.recipe"));
         File.WriteAllText(Path.Combine(tag, "notes.md"), "Faster loading.");
         ZipFile.CreateFromDirectory(package, Path.Combine(tag, "demo-1.1.0.zip"));
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start();
-        int port = ((IPEndPoint)free.LocalEndpoint).Port;
-        free.Stop();
-        Environment.SetEnvironmentVariable("RECOMPCOOK_UPDATE_API", $"http://127.0.0.1:{port}");
-        return (ReleaseServer.Server.Start(releases, port), Path.Combine(tag, "demo-1.1.0.zip"));
+        var (server, url) = TestRecipe.Serve(releases);
+        Environment.SetEnvironmentVariable("RECOMPCOOK_UPDATE_API", url);
+        return (server, Path.Combine(tag, "demo-1.1.0.zip"));
     }
 
     [Fact]
