@@ -193,8 +193,9 @@ public static class LauncherMode
 
     static int WrongInput(Recipe r, string reason, string? recipeInput = null)
     {
-        // Tells the launcher that the chosen copy isn't the right game.
-        lock (Gate) Console.WriteLine("wrong-input game " + reason);
+        // Tells the launcher which file is wrong: an extra file by its id, else the game copy.
+        var which = recipeInput != null && r.ExtraFiles.Any(x => x.Id == recipeInput) ? recipeInput : "game";
+        lock (Gate) Console.WriteLine("wrong-input " + which + " " + reason);
         // The wrong-input line on stdout is followed by the reason on stderr and exit code 4.
         return Fail(4, reason);
     }

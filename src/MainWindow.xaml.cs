@@ -244,6 +244,8 @@ namespace RecompCook
                 RecipeDescription.Text = RecipeNotes.Text = RecipeMeta.Text = "";
                 SettingsPanel.Children.Clear();
                 AdvancedPanel.Children.Clear();
+                ExtraInputsPanel.Children.Clear();
+                extraInputs.Clear();
                 settingControls.Clear();
                 NoSettingsHint.Visibility = Visibility.Visible;
                 UpdateChecks();
@@ -658,6 +660,10 @@ namespace RecompCook
                     if (loading || recipe == null) return;
                     store.State.For(recipe.Id).Files[spec.Id] = box.Text.Trim();
                     store.SaveState();
+                    // The last matches belong to the old path; Run waits for the new scan.
+                    matchCts?.Cancel();
+                    matches = null;
+                    UpdateChecks();
                     inputDebounce.Stop();
                     inputDebounce.Start();
                 };
@@ -718,6 +724,10 @@ namespace RecompCook
             if (loading || recipe == null) return;
             store.State.For(recipe.Id).Input = InputBox.Text.Trim();
             store.SaveState();
+            // The last matches belong to the old path; Run waits for the new scan.
+            matchCts?.Cancel();
+            matches = null;
+            UpdateChecks();
             inputDebounce.Stop();
             inputDebounce.Start();
         }

@@ -166,9 +166,11 @@ public sealed class RecipeStore {
                 // read just the id/version so we can tell whether anything changed
                 Recipe r;
                 // Reads recipe.json straight from the archive to learn the id and version without
-                // extracting anything.
+                // extracting anything; like Import, it may sit inside a single top-level folder.
                 using (var zip = System.IO.Compression.ZipFile.OpenRead(f)) {
-                    using var s = (zip.GetEntry("recipe.json") ?? throw new InvalidDataException("no recipe.json")).Open();
+                    using var s = (zip.GetEntry("recipe.json")
+                        ?? zip.Entries.SingleOrDefault(e => e.Name == "recipe.json" && e.FullName.Count(c => c == '/') == 1)
+                        ?? throw new InvalidDataException("no recipe.json")).Open();
                     r = JsonSerializer.Deserialize<Recipe>(s, AppInfo.Json)!;
                 }
                 if (r is null) continue;

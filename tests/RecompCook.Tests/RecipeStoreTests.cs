@@ -15,4 +15,15 @@ public class RecipeStoreTests
         Assert.Contains("build.sh is missing.", e.Message);
         Assert.Equal("1.0.0", store.Find("demo")!.Version);
     }
+
+    [Fact]
+    public void A_package_beside_the_app_is_imported_when_its_recipe_sits_in_one_folder()
+    {
+        var store = new RecipeStore(TestRecipe.Paths());
+        string app = TestRecipe.Temp();
+        System.IO.Compression.ZipFile.CreateFromDirectory(TestRecipe.Folder(), Path.Combine(app, "demo.recipe"),
+            System.IO.Compression.CompressionLevel.Fastest, includeBaseDirectory: true);
+        Assert.Equal(["demo"], store.ImportBesideApp(app));
+        Assert.Empty(store.LoadErrors);
+    }
 }
