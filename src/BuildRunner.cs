@@ -69,7 +69,7 @@ public sealed class BuildRunner
         Emit(s);
     }
 
-    /// <summary>Paths the build reported as the outputs it finished (#21) — already in place, so the
+    /// <summary>Paths the build reported as the outputs it finished — already in place, so the
     /// window can offer them immediately.</summary>
     public List<string> Published { get; } = new();
 
@@ -83,7 +83,7 @@ public sealed class BuildRunner
         try
         {
             Phase?.Invoke("Preparing the build tools…");
-            // D12: every recipe goes through the direct broker.
+            // Every recipe goes through the direct broker.
             rc = await DirectBuild.RunAsync(q, Variables(q),
                 (f, t) => Setup?.Invoke(f, t),
                 t => Phase?.Invoke(t),
@@ -96,7 +96,7 @@ public sealed class BuildRunner
         }
         catch (Exception) when (ct.IsCancellationRequested)
         {
-            // A job the user cancelled is not a failed job, whatever the engine threw on the way down (#54).
+            // A job the user cancelled is not a failed job, whatever the engine threw on the way down.
             return Cancel();
         }
         catch (InvalidDataException ex) { LastError = ex.Message; }
@@ -134,7 +134,7 @@ public sealed class BuildRunner
         yield return KV("RECIPE_REPO", recipe.Source.Repo);
         yield return KV("RECIPE_COMMIT", recipe.Source.Commit);
         foreach (var kv in q.Settings) yield return KV(kv.Key, kv.Value);
-        // #56: an optional input with no file has no path at all.
+        // An optional input with no file has no path at all.
         foreach (var m in q.Inputs.Where(m => m.RelPath is not null && m.FullPath is not null))
         {
             string name = "INPUT_" + m.Spec.Id.ToUpperInvariant();

@@ -34,7 +34,7 @@ public static class ProcessRunner
         p.Start();
         p.BeginOutputReadLine();
         p.BeginErrorReadLine();
-        // The caller gets the process the moment it exists (#52), so it can hold onto it to kill later.
+        // The caller gets the process the moment it exists, so it can hold onto it to kill later.
         if (started is not null)
         {
             // If the started callback throws, the process tree is killed so nothing keeps running
