@@ -34,7 +34,7 @@ public partial class App : Application
         ShutdownMode = ShutdownMode.OnMainWindowClose;
 
         // A self-update relaunches us with --finish-update and the update folder.
-        string? updateDir = e.Args.Length == 2 && e.Args[0] == "--finish-update" ? e.Args[1] : null;
+        string? updateDir = e.Args.Length == 2 && e.Args[0] == Updater.FinishArg ? e.Args[1] : null;
         MainWindow = new MainWindow(updateDir);
         MainWindow.Show();
     }

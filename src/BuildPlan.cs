@@ -48,7 +48,7 @@ public sealed class BuildPlan
         string fingerprint = UpToDate.Fingerprint(parts);
         var state = store.State.For(r.Id);
         // Only the exact value "true" counts, so "True" or "1" leaves Clean off.
-        bool clean = settings.TryGetValue("CLEAN_BUILD", out string? c) && c == "true";
+        bool clean = settings.TryGetValue(BuiltIn.CleanBuild, out string? c) && c == "true";
 
         // The early return carries no steps and a null Time, so Headline reports that Run has
         // nothing to do.

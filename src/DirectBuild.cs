@@ -88,7 +88,7 @@ public static class DirectBuild
         {
             // Only the exact value "true" clears the work folder. The recipe and temp copies are
             // wiped on every build either way.
-            if (q.Settings.TryGetValue("CLEAN_BUILD", out var clean) && clean == "true")
+            if (q.Settings.TryGetValue(BuiltIn.CleanBuild, out var clean) && clean == "true")
             { log("--> Clean build: clearing cached files"); Files.Delete(work); }
             foreach (var d in new[] { recipe, temp }) Files.Delete(d);
             Directory.CreateDirectory(temp);

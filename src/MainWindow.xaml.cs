@@ -997,7 +997,7 @@ namespace RecompCook
                     var exists = false;
                     // Any entry besides the _recomp-report folder counts as existing files; a
                     // folder that can't be read counts as empty.
-                    try { exists = Directory.Exists(outputPath) && Directory.EnumerateFileSystemEntries(outputPath).Any(p => !Path.GetFileName(p).Equals("_recomp-report", StringComparison.OrdinalIgnoreCase)); }
+                    try { exists = Directory.Exists(outputPath) && Directory.EnumerateFileSystemEntries(outputPath).Any(p => !Path.GetFileName(p).Equals(ReportWriter.FolderName, StringComparison.OrdinalIgnoreCase)); }
                     catch { }
                     // A folder this recipe built before is recorded under UpToDate.Key, so its
                     // files don't trigger the overwrite warning.
