@@ -10,7 +10,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using Bin = System.Environment;
 
 namespace RecompCook;
 
@@ -105,7 +104,7 @@ public static class DirectBuild
         var tools = Toolbox.For(r);
         // This relies on Toolbox.For listing the tool that provides bash last.
         var posixDir = Toolbox.DirOf(tools[^1]);        // anything bash needs: it ships usr\bin
-        var sys = Bin.GetFolderPath(Bin.SpecialFolder.Windows);
+        var sys = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         // The working directory is Toolbox.Home, not the work folder. The script learns the work
         // folder from WORK.
         var startInfo = new System.Diagnostics.ProcessStartInfo(Path.Combine(posixDir, @"usr\bin\bash.exe"))
@@ -121,7 +120,7 @@ public static class DirectBuild
         env.Clear();
         // Variables that aren't set in Windows are left out rather than set to empty.
         foreach (var (k, v) in new[] { "HTTP_PROXY", "HTTPS_PROXY", "NO_PROXY", "NUMBER_OF_PROCESSORS", "PROCESSOR_ARCHITECTURE" }
-            .Select(k => (k, v: Bin.GetEnvironmentVariable(k))).Where(p => p.v != null))
+            .Select(k => (k, v: Environment.GetEnvironmentVariable(k))).Where(p => p.v != null))
             env[k] = v!;
         // SYSTEMDRIVE is the first two characters of the Windows folder, for example "C:\Windows"
         // gives "C:".
