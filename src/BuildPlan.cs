@@ -129,7 +129,7 @@ public sealed class BuildPlan
         {
             // The upper end of the range is the first non-empty time among all redone steps, in
             // step order, unsure ones included.
-            string? onEmpty = steps.Where(s => s.Redo).Select(s => s.Step.Time)
+            string? ifNeeded = steps.Where(s => s.Redo).Select(s => s.Step.Time)
                                    .FirstOrDefault(t => t.Length > 0);
             // The lower end comes only from redone steps that are sure, falling back to the
             // recipe's quick time.
@@ -137,7 +137,7 @@ public sealed class BuildPlan
             // Example: an unsure step of "about 40 minutes" with no sure step and a quick time of
             // "about 10 minutes" gives "about 10 minutes, or about 40 minutes if needed". When the
             // two ends are equal, or one is missing, a single value is shown.
-            return Copy(plan, known is not null && onEmpty is not null && known != onEmpty ? known + ", or " + onEmpty + " if needed" : onEmpty ?? known, false);
+            return Copy(plan, known is not null && ifNeeded is not null && known != ifNeeded ? known + ", or " + ifNeeded + " if needed" : ifNeeded ?? known, false);
         }
 
         // What the same steps took last time replaces the recipe's estimate.
@@ -183,7 +183,7 @@ public sealed class BuildPlan
         // Ordinal sorting keeps the reasons in the same order from run to run.
         foreach (string name in names.Distinct().OrderBy(n => n, StringComparer.Ordinal))
         {
-            before!.TryGetValue(name, out string? was);
+            before.TryGetValue(name, out string? was);
             now.TryGetValue(name, out string? cur);
             // Equal also covers a name absent from both maps.
             if (was == cur) continue;
@@ -210,11 +210,11 @@ public sealed class BuildPlan
                     yield return was is null ? label + ": added" : cur is null ? label + ": not used now" : label + ": a different file";
                     break;
                 case "input-path":
-                    string path = r.Inputs.FirstOrDefault(x => x.Id == rest)?.Label ?? rest;
+                    string movedLabel = r.Inputs.FirstOrDefault(x => x.Id == rest)?.Label ?? rest;
                     // A path change is reported only when the input's own value is unchanged;
                     // otherwise the "input" entry already explains it.
                     if (was is not null && cur is not null && before.GetValueOrDefault("input " + rest) == now.GetValueOrDefault("input " + rest))
-                        yield return path + ": moved";
+                        yield return movedLabel + ": moved";
                     break;
             }
         }

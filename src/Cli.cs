@@ -157,9 +157,9 @@ public static class Cli
                 fromFile[kv.Key] = kv.Value;
         // The settings are loaded again and --set is reapplied, so the merge with fromFile starts
         // from the stored values and the command-line overrides.
-        var stored2 = SettingsFile.Load(paths, recipe.Id);
-        foreach (var kv in sets) stored2[kv.Key] = kv.Value;
-        var settings = SettingsFile.Effective(recipe, stored2, fromFile);
+        var saved = SettingsFile.Load(paths, recipe.Id);
+        foreach (var kv in sets) saved[kv.Key] = kv.Value;
+        var settings = SettingsFile.Effective(recipe, saved, fromFile);
 
         Console.WriteLine("Settings:");
         var bad = false;
@@ -175,7 +175,7 @@ public static class Cli
 
         // --check without an output folder has no plan to make: the checks above are the result.
         if (output == null) { Console.WriteLine("Check passed."); return 0; }
-        output = Path.GetFullPath(output!);
+        output = Path.GetFullPath(output);
         var plan = BuildPlan.Make(store, recipe, settings, matches, paths, output);
         Console.WriteLine("Plan:");
         foreach (var l in plan.Details(recipe).Split('\n')) Console.WriteLine("  " + l.TrimEnd('\r'));

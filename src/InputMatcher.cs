@@ -275,7 +275,7 @@ public static class InputMatcher
         {
             // A 1 MiB buffer is used both for reads and as the FileStream buffer.
             var buf = new byte[1 << 20];
-            long done2 = 0;
+            long read = 0;
             int last = -1;
             // Progress is shown only for files over 64 MiB.
             var big = fi.Length > 64 * 1024 * 1024;
@@ -285,12 +285,12 @@ public static class InputMatcher
             while ((n = await fs.ReadAsync(buf, ct)) > 0)
             {
                 foreach (var h in hashers.Values) h.AppendData(buf, 0, n);
-                done2 += n;
+                read += n;
                 if (big)
                 {
                     // A report goes out only when the whole-number percentage changes. For a 200
                     // MiB file, the first 1 MiB gives 0%, and after 2 MiB it gives 1%.
-                    var pct = (int)(done2 * 100 / fi.Length);
+                    var pct = (int)(read * 100 / fi.Length);
                     if (pct != last) { last = pct; progress?.Report($"Checking {fi.Name}… {pct}%"); }
                 }
             }

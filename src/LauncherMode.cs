@@ -11,7 +11,6 @@
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using RecompCook;
 
 namespace RecompCook;
 
@@ -156,7 +155,7 @@ public static class LauncherMode
     static double fraction;
 
     // Progress fractions: inputs checked, build tools ready.
-    const double Checked = 0.05, ImageReady = 0.2;
+    const double Checked = 0.05, ToolsReady = 0.2;
 
     sealed class Texts: IProgress<string>
     {
@@ -292,16 +291,16 @@ public static class LauncherMode
         // Until this build succeeds, the output no longer counts as up to date.
         UpToDate.Forget(store, r, output);
         var runner = new BuildRunner();
-        var from = Checked; var to = ImageReady; var doing = "Getting the build tools (slow the first time)";
+        var from = Checked; var to = ToolsReady; var doing = "Getting the build tools (slow the first time)";
         // Maps setup progress onto the range 0.05 to 0.2: a done of 0.5 reports 0.125.
-        runner.Setup += (done, t) => Report(Math.Round(Checked + (ImageReady - Checked) * done, 3), t);
+        runner.Setup += (done, t) => Report(Math.Round(Checked + (ToolsReady - Checked) * done, 3), t);
         Report(from, doing);
         runner.Step += (n, total, name) =>
         {
             // The steps share 0.8 equally after 0.2: with 4 steps each gets 0.2, so step 2 runs
             // from 0.4 to 0.6.
-            var slice = (0.8 - 0) / Math.Max(total, 1);
-            from = ImageReady + (n - 1) * slice;
+            var slice = 0.8 / Math.Max(total, 1);
+            from = ToolsReady + (n - 1) * slice;
             to = from + slice;
             doing = name;
             Report(from, doing);
@@ -311,7 +310,7 @@ public static class LauncherMode
             var m = CountRx.Match(line);
             // Until the first step starts, from is still 0.05, so counters in the setup output are
             // ignored.
-            if (!m.Success || from < ImageReady) return;
+            if (!m.Success || from < ToolsReady) return;
             var done = double.Parse(m.Groups[1].Value);
             var of = double.Parse(m.Groups[2].Value);
             // A count beyond its total is ignored; in step 2 of 4, "[3/10]" reports 0.4 + 0.2 ×

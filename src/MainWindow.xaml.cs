@@ -939,7 +939,7 @@ namespace RecompCook
             {
                 // Sums the sizes of the build tools not yet present; the row is informational and
                 // never blocks Run.
-                var missing = Toolbox.For(recipe).Where(t => !Toolbox.Has(t)).Sum(t => (double)t.Bytes);
+                var missing = Toolbox.For(recipe).Where(t => !Toolbox.Has(t)).Sum(t => t.Bytes);
                 if (missing > 0)
                     AddCheck(CheckKind.Ok, $"Build tools: {Cleanup.Text(missing)} will be downloaded first; you'll see the list before that.");
             }
@@ -1223,11 +1223,11 @@ namespace RecompCook
                 UpToDate.Remember(store, r, output, plan, runner.Published, DateTime.Now - started);
 
                 // Ask whether to keep the build files, showing what they take up.
-                var build = await Cleanup.MeasureAsync(r);
+                var bytes = await Cleanup.MeasureAsync(r);
                 var gameProgram = UpToDate.SettingsProgram(r, output);
                 // If the window is no longer loaded, the default answer neither deletes files nor
                 // opens the settings program.
-                var answer = IsLoaded ? KeepDialog.Ask(r.Name, build, this, 0, gameProgram != null) : default;
+                var answer = IsLoaded ? KeepDialog.Ask(r.Name, bytes, this, 0, gameProgram != null) : default;
                 if (answer.OpenSettings && gameProgram != null) GameSettings.Open(gameProgram);
                 if (answer.Delete)
                 {
